@@ -1,0 +1,10 @@
+namespace OpenAutoPatchCompat.Core
+{
+    public enum PatchControlResponseKind
+    {
+        Unknown,
+        Ready,
+        Fail,
+        Update
+    }
+}
