@@ -321,10 +321,10 @@ internal static class PlayCheck
                 repairStatus = "جاري إصلاح الملفات (" + n + "/" + work.Count + ")\r\n" +
                                Path.GetFileName(wf[1]);
                 string tmp = wf[1] + ".repairing";
+                try { Directory.CreateDirectory(Path.GetDirectoryName(wf[1])); }
+                catch { }
                 if (HttpDownload(wf[2], tmp) && HashEquals(tmp, wf[0]))
                 {
-                    try { Directory.CreateDirectory(Path.GetDirectoryName(wf[1])); }
-                    catch { }
                     try
                     {
                         if (File.Exists(wf[1])) File.Replace(tmp, wf[1], null, true);
@@ -342,7 +342,7 @@ internal static class PlayCheck
     {
         try
         {
-            string basePath = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+            string basePath = Path.GetFullPath(dir).TrimEnd('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string full = Path.GetFullPath(Path.Combine(basePath, rel));
             return full.StartsWith(basePath, StringComparison.OrdinalIgnoreCase) ? full : null;
         }
@@ -564,7 +564,7 @@ internal static class PlayCheck
             string versionSource = null;
             foreach (string src in Directory.GetFiles(stage, "*", SearchOption.AllDirectories))
             {
-                string rel = src.Substring(stage.Length).TrimStart('\\');
+                string rel = src.Substring(stage.Length).TrimStart('\\', Path.DirectorySeparatorChar);
                 string dst = SafeLocal(dir, rel);
                 if (dst == null) continue;
                 if (rel.Equals("version.dat", StringComparison.OrdinalIgnoreCase)) { versionSource = src; continue; }

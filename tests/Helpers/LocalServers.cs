@@ -25,9 +25,9 @@ namespace Tests.Helpers
         public string BaseUrl => "http://127.0.0.1:" + Port + "/";
         public ConcurrentQueue<string> Requests { get; } = new ConcurrentQueue<string>();
 
-        public void Add(string path, byte[] body, int status = 200, long? declaredLength = null, string contentType = "application/octet-stream")
+        public void Add(string path, byte[] body, int status = 200, long? declaredLength = null, string contentType = "application/octet-stream", int delayMilliseconds = 0)
         {
-            _routes["/" + path.TrimStart('/')] = new Reply { Body = body, Status = status, DeclaredLength = declaredLength, ContentType = contentType };
+            _routes["/" + path.TrimStart('/')] = new Reply { Body = body, Status = status, DeclaredLength = declaredLength, ContentType = contentType, Delay = delayMilliseconds };
         }
 
         public void Add(string path, string text, int status = 200, string contentType = "text/plain")
@@ -69,6 +69,7 @@ namespace Tests.Helpers
                         reply = new Reply { Status = 404, Body = Encoding.ASCII.GetBytes("not found"), ContentType = "text/plain" };
                     }
 
+                    Thread.Sleep(reply.Delay);
                     var header = "HTTP/1.1 " + reply.Status + " " + (reply.Status == 200 ? "OK" : reply.Status == 404 ? "Not Found" : "Error") + "\r\n" +
                                  "Content-Type: " + reply.ContentType + "\r\n" +
                                  "Content-Length: " + (reply.DeclaredLength ?? reply.Body.Length) + "\r\nConnection: close\r\n\r\n";
@@ -93,6 +94,7 @@ namespace Tests.Helpers
             public int Status;
             public long? DeclaredLength;
             public string ContentType;
+            public int Delay;
         }
     }
 

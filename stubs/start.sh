@@ -1,0 +1,65 @@
+#!/usr/bin/env bash
+# Start commands: prepares a sample game folder from the stand-ins in stubs/ and starts a program in it.
+#   stubs/start.sh play [update|ready|fail|autopatch|repair] [play.exe arguments...]
+#   stubs/start.sh habbo
+# Everything it starts listens on 127.0.0.1 only; folders go under .run/ (RUN_DIR to change).
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+run=${RUN_DIR:-$root/.run}
+program=${1:?program}; shift || true
+cfg=Debug
+bin() { echo "$root/$1/bin/$cfg/net48/$2"; }
+[ -f "$(bin stubs/StartRecorder StartRecorder.exe)" ] || dotnet build "$root/Launchers.slnx" -c $cfg >/dev/null
+[ -f "$root/stubs/native/libwin32stub.so" ] || gcc -shared -fPIC -O2 -o "$root/stubs/native/libwin32stub.so" "$root/stubs/native/win32stub.c"
+export MONO_IOMAP=all LD_PRELOAD="$root/stubs/native/libwin32stub.so"
+display() { if [ -n "${DISPLAY:-}" ]; then "$@"; else xvfb-run -a "$@"; fi; }
+pids=()
+trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
+free_port() { python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1",0)); print(s.getsockname()[1])'; }
+# serve FOLDER: a plain HTTP host for the folder on 127.0.0.1; sets $http_port
+serve() { http_port=$(free_port); (cd "$1" && exec python3 -m http.server "$http_port" --bind 127.0.0.1 >/dev/null 2>&1) & pids+=($!); sleep 0.5; }
+recorder() { mkdir -p "$(dirname "$1")"; cp "$(bin stubs/StartRecorder StartRecorder.exe)" "$1"; }
+show_started() { find "$1" -name started.txt -exec sh -c 'echo "== $1"; cat "$1"' _ {} \; ; }
+
+case "$program" in
+play)
+  scenario=${1:-update}; shift || true
+  game=$run/play/game; content=$run/play/content
+  rm -rf "$run/play"; mkdir -p "$game" "$content/patches"
+  cp "$(bin src/PlayCheck play.exe)" "$game/"
+  recorder "$game/PlayMain.exe"
+  echo 1000 > "$game/version.dat"
+  options=""
+  case "$scenario" in
+    update)
+      mkdir -p "$game/AutoPatch/7z" "$run/play/build/data"
+      cp "$root/stubs/7z-wrapper.sh" "$game/AutoPatch/7z/7z.exe"
+      echo "patched by 1001" > "$run/play/build/data/patched.txt"; echo 1001 > "$run/play/build/version.dat"
+      (cd "$run/play/build" && 7z a -bd "$content/patches/1001.7z" . >/dev/null) ;;
+    autopatch)
+      recorder "$game/AutoPatch.exe"
+      echo 1001 > "$run/play/version.dat"; (cd "$run/play" && 7z a -bd "$content/patches/1001.7z" version.dat >/dev/null) ;;
+    fail) options="--maintenance" ;;
+    repair)
+      mkdir -p "$content/repair/en/data" "$game/data"
+      echo "good copy" > "$content/repair/en/data/file.txt"; echo "damaged" > "$game/data/file.txt"
+      echo "$(sha256sum "$content/repair/en/data/file.txt" | cut -d' ' -f1)|10|data/file.txt" > "$content/repair/en/manifest.txt" ;;
+    ready) ;;
+  esac
+  serve "$content"
+  control_port=$(free_port)
+  mono "$(bin stubs/PatchServer PatchServer.exe)" --port "$control_port" --patches "$content/patches" --host "127.0.0.1:$http_port" --path patches \
+    --repair "http://127.0.0.1:$http_port/repair/{lang}/manifest.txt" $options > "$run/play/patch-server.log" & pids+=($!)
+  sleep 1
+  echo "127.0.0.1 $control_port" > "$game/AutoPatch.dat"
+  display mono "$game/play.exe" "$@"
+  sleep 2
+  echo "version.dat: $(cat "$game/version.dat")"; cat "$run/play/patch-server.log"; show_started "$game" ;;
+habbo)
+  rm -rf "$run/habbo"; mkdir -p "$run/habbo"
+  cp "$(bin src/Habbo Habbo.exe)" "$run/habbo/"
+  recorder "$run/habbo/PJ101/SPR.exe"
+  (cd "$run/habbo" && mono Habbo.exe)
+  sleep 2; show_started "$run/habbo" ;;
+*) echo "unknown program: $program" >&2; exit 2 ;;
+esac
