@@ -2,6 +2,7 @@
 # Start commands: prepares a sample game folder from the stand-ins in stubs/ and starts a program in it.
 #   stubs/start.sh play [update|ready|fail|autopatch|repair] [play.exe arguments...]
 #   stubs/start.sh habbo
+#   stubs/start.sh launcher [update|current|bad|down] [--preview out.png | --smoke out.txt]
 # Everything it starts listens on 127.0.0.1 only; folders go under .run/ (RUN_DIR to change).
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
@@ -19,6 +20,14 @@ free_port() { python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1",
 # serve FOLDER: a plain HTTP host for the folder on 127.0.0.1; sets $http_port
 serve() { http_port=$(free_port); (cd "$1" && exec python3 -m http.server "$http_port" --bind 127.0.0.1 >/dev/null 2>&1) & pids+=($!); sleep 0.5; }
 recorder() { mkdir -p "$(dirname "$1")"; cp "$(bin stubs/StartRecorder StartRecorder.exe)" "$1"; }
+# The launcher starts the relative path System32\WindowsPowerShell\v1.0\powershell.exe: under
+# MONO_IOMAP Mono checks it as System32/WindowsPowerShell/v1.0/powershell.exe and runs it by its
+# literal name, so the wrapper goes under both.
+install_powershell_wrapper() {
+  mkdir -p "$1/System32/WindowsPowerShell/v1.0"
+  cp "$root/stubs/powershell-wrapper.sh" "$1/System32/WindowsPowerShell/v1.0/powershell.exe"
+  ln -sf "System32/WindowsPowerShell/v1.0/powershell.exe" "$1/System32\WindowsPowerShell\v1.0\powershell.exe"
+}
 show_started() { find "$1" -name started.txt -exec sh -c 'echo "== $1"; cat "$1"' _ {} \; ; }
 
 case "$program" in
@@ -61,5 +70,25 @@ habbo)
   recorder "$run/habbo/PJ101/SPR.exe"
   (cd "$run/habbo" && mono Habbo.exe)
   sleep 2; show_started "$run/habbo" ;;
+launcher)
+  scenario=${1:-update}; shift || true
+  client=$run/launcher/client; content=$run/launcher/server
+  rm -rf "$run/launcher"; mkdir -p "$client" "$content/data"
+  pwsh=$(command -v pwsh || echo "$root/.tools/pwsh/pwsh")
+  [ -x "$pwsh" ] || dotnet tool install --tool-path "$root/.tools/pwsh" PowerShell --version 7.6.10 >/dev/null
+  cp "$(bin src/Launcher Launcher.exe)" "$client/"
+  install_powershell_wrapper "$client"
+  recorder "$client/Conquer.exe"
+  echo "map data" > "$content/data/map.dat"; echo "client config" > "$content/config.ini"
+  (cd "$content" && sha256sum data/map.dat config.ini > files.txt)
+  case "$scenario" in
+    update) echo "damaged" > "$client/config.ini" ;;
+    current) cp -r "$content/data" "$content/config.ini" "$client/" ;;
+    bad) echo "not what the list says" > "$content/config.ini" ;;
+  esac
+  serve "$content"
+  [ "$scenario" = down ] && http_port=$(free_port)
+  (cd "$client" && PWSH="$pwsh" LAUNCHER_UPDATE_URL="http://127.0.0.1:$http_port/" display mono Launcher.exe "$@")
+  show_started "$client" ;;
 *) echo "unknown program: $program" >&2; exit 2 ;;
 esac
