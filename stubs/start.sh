@@ -3,6 +3,7 @@
 #   stubs/start.sh play [update|ready|fail|autopatch|repair] [play.exe arguments...]
 #   stubs/start.sh habbo
 #   stubs/start.sh launcher [update|current|bad|down] [--preview out.png | --smoke out.txt]
+#   stubs/start.sh mu [update|selfupdate|down]   then type the page's messages, e.g. {"action":"ready"}
 # Everything it starts listens on 127.0.0.1 only; folders go under .run/ (RUN_DIR to change).
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
@@ -90,5 +91,38 @@ launcher)
   [ "$scenario" = down ] && http_port=$(free_port)
   (cd "$client" && PWSH="$pwsh" LAUNCHER_UPDATE_URL="http://127.0.0.1:$http_port/" display mono Launcher.exe "$@")
   show_started "$client" ;;
+mu)
+  # Runs in a network namespace with only loopback (as root): the launcher's own fallback
+  # connect target is a real host name.
+  if [ "${MU_ISOLATED:-}" != 1 ] && [ "$(id -u)" = 0 ]; then
+    exec env MU_ISOLATED=1 unshare -n bash -c 'ip link set lo up && exec "$0" mu "$@"' "$0" "$@"
+  fi
+  scenario=${1:-update}; shift || true
+  app=$run/mu/client; content=$run/mu/server
+  rm -rf "$run/mu"; mkdir -p "$app" "$content/client/Data"
+  cp "$(dirname "$(bin src/MuLauncher MuLauncher.exe)")"/*.{exe,dll,config} "$app/"
+  recorder "$app/Main.exe"
+  echo "model data" > "$content/client/Data/monster.bmd"; echo "welcome" > "$content/client/readme.txt"
+  printf '[Window]\nWindowed=1\nWidth=1280\nHeight=1024\n' > "$app/config.ini"
+  python3 - "$content" "$scenario" "$(bin stubs/StartRecorder StartRecorder.exe)" <<'PY'
+import hashlib, json, shutil, sys
+content, scenario, recorder = sys.argv[1:4]
+files = []
+for path in ["Data/monster.bmd", "readme.txt"]:
+    data = open(content + "/client/" + path, "rb").read()
+    files.append({"path": path.replace("/", "\\"), "sha256": hashlib.sha256(data).hexdigest(), "size": len(data)})
+json.dump({"version": "1.2", "connectIp": "127.0.0.1", "connectPort": 44406, "files": files}, open(content + "/manifest.json", "w"))
+json.dump({"items": [{"title": "Season 2 is live", "date": "2026-12-01", "text": "New maps and events."}]}, open(content + "/news.json", "w"))
+launcher = {"version": "1.0.0", "sha256": "", "url": ""}
+if scenario == "selfupdate":
+    shutil.copy(recorder, content + "/PLAY.exe")
+    launcher = {"version": "9.0.0", "sha256": hashlib.sha256(open(recorder, "rb").read()).hexdigest(), "url": ""}
+json.dump(launcher, open(content + "/launcher.json", "w"))
+PY
+  serve "$content"
+  [ "$scenario" = down ] && http_port=$(free_port)
+  echo "type the page's messages, one JSON line each, e.g. {\"action\":\"ready\"}; Ctrl-D ends" >&2
+  (cd "$app" && MULAUNCHER_BASE_URL="http://127.0.0.1:$http_port" display mono MuLauncher.exe)
+  show_started "$app" ;;
 *) echo "unknown program: $program" >&2; exit 2 ;;
 esac

@@ -12,20 +12,22 @@ namespace MuLauncher;
 public static class Config
 {
     /// <summary>
-    /// Every other URL here is built from this base.
+    /// Every other URL here is built from this base; the MULAUNCHER_BASE_URL environment variable
+    /// overrides it.
     /// </summary>
-    public const string BaseUrl     = "https://bravoza.mu/updates";
-    public const string ManifestUrl = BaseUrl + "/manifest.json";
-    public const string NewsUrl     = BaseUrl + "/news.json";
+    public static readonly string BaseUrl =
+        Environment.GetEnvironmentVariable("MULAUNCHER_BASE_URL") ?? "https://bravoza.mu/updates";
+    public static readonly string ManifestUrl = BaseUrl + "/manifest.json";
+    public static readonly string NewsUrl     = BaseUrl + "/news.json";
 
     // To ship a NEW launcher: upload the matching client package (it always
     // contains the latest MuLauncher.exe) + this small launcher.json to
     // bravoza.mu/updates/. It's required when MuLauncher.exe changes.
-    public const string LauncherInfoUrl = BaseUrl + "/launcher.json"; // { "version", "sha256", "url" }
+    public static readonly string LauncherInfoUrl = BaseUrl + "/launcher.json"; // { "version", "sha256", "url" }
     /// <summary>
     /// Download location for the replacement launcher executable.
     /// </summary>
-    public const string LauncherExeUrl  = BaseUrl + "/PLAY.exe";
+    public static readonly string LauncherExeUrl  = BaseUrl + "/PLAY.exe";
 
     public const string ClientExe    = "Main.exe";
 

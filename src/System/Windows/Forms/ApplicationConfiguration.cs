@@ -12,7 +12,9 @@ namespace System.Windows.Forms
             Application.SetCompatibleTextRenderingDefault(false);
             // SystemAware scaling uses one DPI per session; on other monitors the window is
             // bitmap-stretched.
+#if NETCOREAPP
             Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
         }
     }
 }
