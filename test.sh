@@ -14,6 +14,6 @@ dotnet build Launchers.slnx
 export MONO_IOMAP=all
 export LD_PRELOAD="$PWD/stubs/native/libwin32stub.so"
 if [ "$(id -u)" = 0 ] && unshare -n true 2>/dev/null; then
-  exec unshare -n bash -c 'ip link set lo up && exec xvfb-run -a dotnet test Launchers.slnx --no-build "$@"' test "$@"
+  exec unshare -n bash -c 'ip link set lo up && exec xvfb-run -a -s "-screen 0 1280x1024x24" dotnet test Launchers.slnx --no-build "$@"' test "$@"
 fi
-xvfb-run -a dotnet test Launchers.slnx --no-build "$@"
+xvfb-run -a -s "-screen 0 1280x1024x24" dotnet test Launchers.slnx --no-build "$@"

@@ -3,6 +3,7 @@
 #   stubs/start.sh play [update|ready|fail|autopatch|repair] [play.exe arguments...]
 #   stubs/start.sh habbo
 #   stubs/start.sh launcher [update|current|bad|down] [--preview out.png | --smoke out.txt]
+#   stubs/start.sh settings   (src/AutoPatcher's FrmSettings over a sample game ini folder)
 #   stubs/start.sh mu [update|selfupdate|down]   then type the page's messages, e.g. {"action":"ready"}
 # Everything it starts listens on 127.0.0.1 only; folders go under .run/ (RUN_DIR to change).
 set -euo pipefail
@@ -91,6 +92,15 @@ launcher)
   [ "$scenario" = down ] && http_port=$(free_port)
   (cd "$client" && PWSH="$pwsh" LAUNCHER_UPDATE_URL="http://127.0.0.1:$http_port/" display mono Launcher.exe "$@")
   show_started "$client" ;;
+settings)
+  game=$run/settings
+  rm -rf "$game"; mkdir -p "$game/ini"
+  cp "$(dirname "$(bin src/AutoPatcher AutoPatcher.exe)")"/*.{exe,dll,config} "$game/"
+  printf '[startDX9]\nenable=1\n' > "$game/ini/startFail.ini"
+  printf '[ScreenMode]\nScrWidth=1024\nScrHeight=768\nFullScrType=1\n' > "$game/ini/GameSetup.ini"
+  printf '[Start]\nFps=1\n' > "$game/Config.cfg"
+  (cd "$game" && display mono AutoPatcher.exe)
+  for f in Config.cfg ini/startFail.ini ini/GameSetup.ini; do echo "== $f"; cat "$game/$f"; done ;;
 mu)
   # Runs in a network namespace with only loopback (as root): the launcher's own fallback
   # connect target is a real host name.
