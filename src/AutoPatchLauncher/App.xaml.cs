@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace AutoPatchLauncher
+{
+    public partial class App : Application
+    {
+    }
+}
