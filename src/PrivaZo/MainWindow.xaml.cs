@@ -42,7 +42,7 @@ namespace PrivaZo
 
             // A named system-wide auto-reset event; another launcher instance signals it to bring
             // this window forward, and each Set wakes exactly one WaitOne.
-            _showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "UnchangedConquerPlay_ShowWindow");
+            _showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, App.ShowEventName);
             // Background thread so a blocked WaitOne never keeps the process alive after the
             // window closes.
             _showListenerThread = new Thread(() =>

@@ -12,11 +12,12 @@ namespace Tests.Helpers
     /// <summary>A plain HTTP/1.1 host on 127.0.0.1 that answers each path from a table.</summary>
     internal sealed class LocalHttpServer : IDisposable
     {
-        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly TcpListener _listener;
         private readonly ConcurrentDictionary<string, Reply> _routes = new ConcurrentDictionary<string, Reply>();
 
-        public LocalHttpServer()
+        public LocalHttpServer(int port = 0)
         {
+            _listener = new TcpListener(IPAddress.Loopback, port);
             _listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
         }
