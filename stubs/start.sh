@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Start commands: prepares a sample game folder from the stand-ins in stubs/ and starts a program in it.
 #   stubs/start.sh play [update|ready|fail|autopatch|repair] [play.exe arguments...]
-#   stubs/start.sh habbo
+#   stubs/start.sh projector   (src/Habbo/Program.cs)
 #   stubs/start.sh launcher [update|current|bad|down] [--preview out.png | --smoke out.txt]
 #   stubs/start.sh settings   (src/AutoPatcher's FrmSettings over a sample game ini folder)
 #   stubs/start.sh mu [update|selfupdate|down]   then type the page's messages, e.g. {"action":"ready"}
@@ -66,12 +66,12 @@ play)
   display mono "$game/play.exe" "$@"
   sleep 2
   echo "version.dat: $(cat "$game/version.dat")"; cat "$run/play/patch-server.log"; show_started "$game" ;;
-habbo)
-  rm -rf "$run/habbo"; mkdir -p "$run/habbo"
-  cp "$(bin src/Habbo Habbo.exe)" "$run/habbo/"
-  recorder "$run/habbo/PJ101/SPR.exe"
-  (cd "$run/habbo" && mono Habbo.exe)
-  sleep 2; show_started "$run/habbo" ;;
+projector)
+  rm -rf "$run/projector"; mkdir -p "$run/projector"
+  cp "$(bin src/Habbo Habbo.exe)" "$run/projector/"
+  recorder "$run/projector/PJ101/SPR.exe"
+  (cd "$run/projector" && mono Habbo.exe)
+  sleep 2; show_started "$run/projector" ;;
 launcher)
   scenario=${1:-update}; shift || true
   client=$run/launcher/client; content=$run/launcher/server

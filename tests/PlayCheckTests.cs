@@ -238,7 +238,7 @@ namespace Tests
         }
 
         [Fact]
-        public void HabboStartsTheProjectorWithTheMovieAndParameters()
+        public void ProjectorStarterPassesTheMovieAndParameters()
         {
             using (var dir = new TempDir())
             {

@@ -1,5 +1,5 @@
-// Stand-in for the game executables that the launchers start (PlayMain.exe, AutoPatch.exe,
-// PJ101\SPR.exe, Conquer.exe, Main.exe): copied under each of those names, it appends the name it
+// Stand-in for the executables that the launchers start (PlayMain.exe, AutoPatch.exe,
+// PJ101\SPR.exe, the game executables, Main.exe): copied under each of those names, it appends the name it
 // was started under, its working folder and each argument to "started.txt" beside itself, and exits.
 using System;
 using System.IO;
