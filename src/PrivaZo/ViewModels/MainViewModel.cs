@@ -61,13 +61,13 @@ namespace PrivaZo.ViewModels
         public event PropertyChangedEventHandler? PropertyChanged;
 
         /// <summary>The background patch check started with the view model.</summary>
-        public Task PatchCheck { get; }
+        internal Task PatchCheck { get; }
 
         /// <summary>The news download started with the view model.</summary>
-        public Task News { get; }
+        internal Task News { get; }
 
         /// <summary>Shows the opt-in question and returns the answer; the dialog by default.</summary>
-        public Func<bool> AskNotificationOptIn { get; set; } = () => ShowOptInDialog();
+        internal Func<bool> AskNotificationOptIn { get; set; } = () => ShowOptInDialog();
 
         public bool Dx9Enabled
         {
@@ -102,7 +102,7 @@ namespace PrivaZo.ViewModels
 
         public int TutorialStep { get => _tutorialStep; private set => Set(ref _tutorialStep, value); }
 
-        public bool NotificationsEnabled => _state.GetBool(StateSection, "notifications", false);
+        internal bool NotificationsEnabled => _state.GetBool(StateSection, "notifications", false);
 
         public bool MinimizeOnClose
         {
