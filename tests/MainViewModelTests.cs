@@ -70,9 +70,10 @@ namespace Tests
                 Assert.False(vm.IsPatching);
                 Assert.True(vm.HasNewPatch);
                 Assert.Equal(100, vm.PatchPercent);
-                Assert.Contains("IsPatching=True", game.Changes);
-                Assert.Equal("IsPatching=False", game.Changes.Last(c => c.StartsWith("IsPatching")));
                 Assert.Contains("Patch server answered: READY", game.Log);
+                // the view model posts its change events to the test's synchronization context
+                Assert.True(SpinWait.SpinUntil(() => { lock (game.Changes) return game.Changes.Last(c => c.StartsWith("IsPatching")) == "IsPatching=False"; }, 5000));
+                Assert.Contains("IsPatching=True", game.Changes);
             }
         }
 
