@@ -35,7 +35,12 @@ namespace Tests
 
             public MainViewModel Start()
             {
+                // Without a UI context the view model raises its change events on the thread that
+                // sets the value, in order (the test's own context would post them to the pool).
+                var context = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(null);
                 var vm = new MainViewModel(Config);
+                SynchronizationContext.SetSynchronizationContext(context);
                 vm.PropertyChanged += (s, e) => { lock (Changes) Changes.Add(e.PropertyName + "=" + s.GetType().GetProperty(e.PropertyName).GetValue(s)); };
                 return vm;
             }
@@ -70,10 +75,9 @@ namespace Tests
                 Assert.False(vm.IsPatching);
                 Assert.True(vm.HasNewPatch);
                 Assert.Equal(100, vm.PatchPercent);
-                Assert.Contains("Patch server answered: READY", game.Log);
-                // the view model posts its change events to the test's synchronization context
-                Assert.True(SpinWait.SpinUntil(() => { lock (game.Changes) return game.Changes.Last(c => c.StartsWith("IsPatching")) == "IsPatching=False"; }, 5000));
                 Assert.Contains("IsPatching=True", game.Changes);
+                Assert.Equal("IsPatching=False", game.Changes.Last(c => c.StartsWith("IsPatching")));
+                Assert.Contains("Patch server answered: READY", game.Log);
             }
         }
 
@@ -173,7 +177,7 @@ namespace Tests
                 vm.OnConfigTabOpened();
                 vm.OnConfigTabOpened();
                 var stop = DateTime.UtcNow.AddSeconds(30);
-                while (!game.Changes.Contains("IsTutorialActive=False") && DateTime.UtcNow < stop) Thread.Sleep(200);
+                while (!game.Changes.Contains("TutorialStep=0") && DateTime.UtcNow < stop) Thread.Sleep(200);
 
                 var steps = game.Changes.Where(c => c.StartsWith("TutorialStep=") || c.StartsWith("IsTutorialActive=")).ToArray();
                 Assert.Equal(new[] { "IsTutorialActive=True", "TutorialStep=1", "TutorialStep=2", "TutorialStep=3", "TutorialStep=4", "TutorialStep=5", "TutorialStep=6", "IsTutorialActive=False", "TutorialStep=0" }, steps);
