@@ -117,7 +117,9 @@ namespace Tests
                 install.Manifest("Data/a.bmd", "model data", "readme.txt", "hello");
                 var run = install.Start();
                 run.Send(Ready);
-                var posted = run.WaitFor("Update complete");
+                run.WaitFor("Update complete");
+                run.WaitFor("\"action\":\"server\"");
+                var posted = run.WaitFor("\"action\":\"news\"");
                 run.Stop();
 
                 Assert.StartsWith("{\"action\":\"init\",\"windowMode\":false,\"resolutionIndex\":7,", posted[0]);
@@ -125,7 +127,7 @@ namespace Tests
                 Assert.Contains("{\"action\":\"news\",\"items\":[{\"title\":\"Season 2\",\"date\":\"2026-12-01\"}]}", posted);
                 Assert.Contains(posted, l => l.Contains("\"version\":\"Bravoza MU \\u00B7 v1.2\""));
                 Assert.Contains("{\"action\":\"progress\",\"percent\":100}", posted);
-                Assert.Equal(Ready, posted.Last(l => !l.Contains("progress")));
+                Assert.Equal(Ready, posted.Last(l => !l.Contains("progress") && !l.Contains("server") && !l.Contains("news")));
                 Assert.Equal("model data", install.Read("Data/a.bmd"));
                 Assert.Equal("hello", install.Read("readme.txt"));
 
