@@ -40,7 +40,8 @@ namespace Tests
 
             public LegacyPatcher Patcher(string extraConfig = "")
             {
-                var text = "# launcher settings\nPatchVersionUrl=" + Http.BaseUrl + "patch/version.json\nRepairPackageUrl=" + Http.BaseUrl + "patch/repair.zip\n" + extraConfig;
+                // Saved as "UTF-8 with BOM": the mark is encoded with the text and must not reach the first key.
+                var text = "\uFEFFPatchVersionUrl=" + Http.BaseUrl + "patch/version.json\n# launcher settings\nRepairPackageUrl=" + Http.BaseUrl + "patch/repair.zip\n" + extraConfig;
                 var config = LauncherConfig.Parse(ConfigProtector.Unprotect(Convert.ToBase64String(Encoding.UTF8.GetBytes(text))));
                 return new LegacyPatcher(config);
             }

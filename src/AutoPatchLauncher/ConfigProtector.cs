@@ -11,7 +11,7 @@ namespace AutoPatchLauncher
     {
         public static string Unprotect(string protectedText)
         {
-            return Encoding.UTF8.GetString(Convert.FromBase64String((protectedText ?? "").Trim().TrimStart('\uFEFF')));
+            return Encoding.UTF8.GetString(Convert.FromBase64String((protectedText ?? "").Trim())).TrimStart('\uFEFF');
         }
     }
 }
