@@ -42,6 +42,8 @@ namespace Tests
                 var vm = new MainViewModel(Config);
                 SynchronizationContext.SetSynchronizationContext(context);
                 vm.PropertyChanged += (s, e) => { lock (Changes) Changes.Add(e.PropertyName + "=" + s.GetType().GetProperty(e.PropertyName).GetValue(s)); };
+                // As the window does once it listens (RunFirstStartExperienceAsync from OnLoaded).
+                vm.StartBackgroundServices();
                 return vm;
             }
 
@@ -73,7 +75,8 @@ namespace Tests
 
                 Assert.True(vm.PatchCheck.Wait(20000));
                 Assert.False(vm.IsPatching);
-                Assert.True(vm.HasNewPatch);
+                Assert.Contains("HasNewPatch=True", game.Changes);
+                Assert.False(vm.HasNewPatch);
                 Assert.Equal(100, vm.PatchPercent);
                 Assert.Contains("IsPatching=True", game.Changes);
                 Assert.Equal("IsPatching=False", game.Changes.Last(c => c.StartsWith("IsPatching")));
@@ -177,10 +180,10 @@ namespace Tests
                 vm.OnConfigTabOpened();
                 vm.OnConfigTabOpened();
                 var stop = DateTime.UtcNow.AddSeconds(30);
-                while (!game.Changes.Contains("TutorialStep=0") && DateTime.UtcNow < stop) Thread.Sleep(200);
+                while (!game.Changes.Contains("IsTutorialActive=False") && DateTime.UtcNow < stop) Thread.Sleep(200);
 
                 var steps = game.Changes.Where(c => c.StartsWith("TutorialStep=") || c.StartsWith("IsTutorialActive=")).ToArray();
-                Assert.Equal(new[] { "IsTutorialActive=True", "TutorialStep=1", "TutorialStep=2", "TutorialStep=3", "TutorialStep=4", "TutorialStep=5", "TutorialStep=6", "IsTutorialActive=False", "TutorialStep=0" }, steps);
+                Assert.Equal(new[] { "IsTutorialActive=True", "TutorialStep=1", "TutorialStep=2", "TutorialStep=3", "TutorialStep=4", "TutorialStep=5", "TutorialStep=6", "TutorialStep=0", "IsTutorialActive=False" }, steps);
 
                 game.Changes.Clear();
                 game.Start().OnConfigTabOpened();

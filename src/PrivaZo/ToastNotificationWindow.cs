@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -8,8 +9,8 @@ using PrivaZo.Services;
 namespace PrivaZo
 {
     /// <summary>
-    /// A small borderless window in the bottom-right corner of the work area that closes itself
-    /// after a few seconds.
+    /// A small borderless window in the bottom-right corner of the work area, above the toasts
+    /// still open, that closes itself after a few seconds.
     /// </summary>
     public sealed class ToastNotificationWindow : Window
     {
@@ -39,8 +40,9 @@ namespace PrivaZo
             Loaded += (s, e) =>
             {
                 var area = SystemParameters.WorkArea;
+                var bottom = Application.Current.Windows.OfType<ToastNotificationWindow>().Where(t => t != this && t.IsLoaded).Select(t => t.Top).DefaultIfEmpty(area.Bottom).Min();
                 Left = area.Right - ActualWidth - 12;
-                Top = area.Bottom - ActualHeight - 12;
+                Top = bottom - ActualHeight - 12;
             };
             MouseLeftButtonUp += (s, e) => Close();
             var timer = new DispatcherTimer { Interval = ShowFor };

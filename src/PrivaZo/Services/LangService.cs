@@ -116,7 +116,7 @@ namespace PrivaZo.Services
 
         public static string Language => _language;
 
-        /// <summary>Starts in Spanish, or in English when the system's language is not Spanish.</summary>
+        /// <summary>Starts in English when the system's language is English, otherwise in Spanish.</summary>
         public static void Initialize()
         {
             _language = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "en" ? "en" : "es";

@@ -53,18 +53,15 @@ namespace PrivaZo.ViewModels
             _state = SimpleIni.Load(_statePath);
             LangService.SetLanguage(_state.GetString(StateSection, "language", LangService.Language));
             LangService.LanguageChanged += () => SaveChoice("language", LangService.Language);
-
-            PatchCheck = Task.Run(() => CheckForPatchesAsync(_background.Token));
-            News = Task.Run(LoadNewsAsync);
         }
 
         public event PropertyChangedEventHandler? PropertyChanged;
 
-        /// <summary>The background patch check started with the view model.</summary>
-        internal Task PatchCheck { get; }
+        /// <summary>The background patch check, started by <see cref="StartBackgroundServices"/>.</summary>
+        internal Task? PatchCheck { get; private set; }
 
-        /// <summary>The news download started with the view model.</summary>
-        internal Task News { get; }
+        /// <summary>The news download, started by <see cref="StartBackgroundServices"/>.</summary>
+        internal Task? News { get; private set; }
 
         /// <summary>Shows the opt-in question and returns the answer; the dialog by default.</summary>
         internal Func<bool> AskNotificationOptIn { get; set; } = () => ShowOptInDialog();
@@ -122,11 +119,13 @@ namespace PrivaZo.ViewModels
         public string GetStr(string key) => LangService.GetStr(key);
 
         /// <summary>
-        /// On the first start only: runs the installers in the Prerequisites folder beside the
-        /// launcher one after another, then asks once whether to show notifications.
+        /// Starts the background services (once); then, on the first start only, runs the
+        /// installers in the Prerequisites folder beside the launcher one after another and asks
+        /// once whether to show notifications.
         /// </summary>
         public async Task RunFirstStartExperienceAsync()
         {
+            StartBackgroundServices();
             if (_state.GetBool(StateSection, "first_start_done", false))
                 return;
 
@@ -148,7 +147,7 @@ namespace PrivaZo.ViewModels
                                 var msi = installer.EndsWith(".msi", StringComparison.OrdinalIgnoreCase);
                                 using (var process = Process.Start(new ProcessStartInfo(msi ? "msiexec" : installer, msi ? "/i \"" + installer + "\" /passive /norestart" : "")
                                 {
-                                    UseShellExecute = false,
+                                    UseShellExecute = true,
                                     WorkingDirectory = folder
                                 }))
                                 {
@@ -190,9 +189,21 @@ namespace PrivaZo.ViewModels
                 TutorialStep = step;
                 await Task.Delay(TutorialStepDuration);
             }
-            IsTutorialActive = false;
             TutorialStep = 0;
+            IsTutorialActive = false;
             SaveChoice("tutorial_shown", "1");
+        }
+
+        /// <summary>
+        /// Starts the patch check and the news download once. The window calls it (through
+        /// RunFirstStartExperienceAsync) after it listens to PropertyChanged, so no change is lost.
+        /// </summary>
+        internal void StartBackgroundServices()
+        {
+            if (PatchCheck != null)
+                return;
+            PatchCheck = Task.Run(() => CheckForPatchesAsync(_background.Token));
+            News = Task.Run(LoadNewsAsync);
         }
 
         /// <summary>Stops the background patch check.</summary>
@@ -250,6 +261,7 @@ namespace PrivaZo.ViewModels
             finally
             {
                 IsPatching = false;
+                HasNewPatch = false;
             }
         }
 
@@ -292,7 +304,7 @@ namespace PrivaZo.ViewModels
             using (var process = Process.Start(new ProcessStartInfo(package)
             {
                 WorkingDirectory = string.IsNullOrEmpty(_config.GameRoot) ? AppDomain.CurrentDomain.BaseDirectory : _config.GameRoot,
-                UseShellExecute = false
+                UseShellExecute = true
             }))
             {
                 if (process != null && !process.WaitForExit((int)_config.PatchProcessTimeout.TotalMilliseconds))
