@@ -117,6 +117,15 @@ namespace Tests
                 client.Update(client.Patcher());
                 Assert.Equal("full", client.Read("data/a.txt"));
                 Assert.Equal("4", client.Read("patch.version"));
+
+                // The patch list may come before the top-level version.
+                var five = client.Zip("5.zip", "data/a.txt", "five");
+                var six = client.Zip("6.zip", "data/b.txt", "six");
+                client.VersionJson("{\"patches\":[" + Client.Entry(5, "5.zip", five) + "," + Client.Entry(6, "6.zip", six) + "],\"version\":6}");
+                client.Update(client.Patcher());
+                Assert.Equal("five", client.Read("data/a.txt"));
+                Assert.Equal("six", client.Read("data/b.txt"));
+                Assert.Equal("6", client.Read("patch.version"));
             }
         }
 
@@ -301,6 +310,33 @@ namespace Tests
                     Assert.False(File.Exists(Path.Combine(client.Dir.Path, "outside.txt")));
                     Assert.False(File.Exists(Path.Combine(client.Folder, "a.txt")));
                     Assert.False(File.Exists(Path.Combine(client.Folder, "patch.version")));
+                }
+            }
+
+            // A link above the game folder is not inside it: the folder is reached through "link"
+            // (a link to the temporary folder) and patched; a link inside the folder is refused.
+            using (var client = new Client())
+            {
+                System.Diagnostics.Process.Start("ln", "-s . \"" + Path.Combine(client.Dir.Path, "link") + "\"").WaitForExit();
+                Environment.CurrentDirectory = client.Dir.Path;
+                var marker = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher-client.path");
+                File.WriteAllText(marker, Path.Combine(client.Dir.Path, "link", "game"));
+                try
+                {
+                    client.Zip("1.zip", "data/a.txt", "one");
+                    client.VersionJson("{\"version\":1,\"package\":\"1.zip\"}");
+                    client.Update(client.Patcher());
+                    Assert.Equal("one", client.Read("data/a.txt"));
+
+                    System.Diagnostics.Process.Start("ln", "-s \"" + client.Dir.Path + "\" \"" + Path.Combine(client.Folder, "ini") + "\"").WaitForExit();
+                    client.Zip("2.zip", "ini/b.ini", "bee");
+                    client.VersionJson("{\"version\":2,\"package\":\"2.zip\"}");
+                    Assert.Contains("symbolic link", Assert.ThrowsAny<Exception>(() => client.Update(client.Patcher())).ToString());
+                    Assert.False(File.Exists(Path.Combine(client.Dir.Path, "b.ini")));
+                }
+                finally
+                {
+                    File.Delete(marker);
                 }
             }
         }

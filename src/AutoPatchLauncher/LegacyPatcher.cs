@@ -199,9 +199,10 @@ namespace AutoPatchLauncher
             Stopwatch timer = Stopwatch.StartNew();
             using (TcpClient client = new TcpClient())
             {
+                IPAddress[] addresses = null;
                 try
                 {
-                    Dns.GetHostAddresses(host);
+                    addresses = Dns.GetHostAddresses(host);
                     Log("Server check started. DNS ok.");
                 }
                 catch (Exception dnsError)
@@ -210,7 +211,9 @@ namespace AutoPatchLauncher
                 }
                 try
                 {
-                    IAsyncResult result = client.BeginConnect(host, port, null, null);
+                    // Only the connection is timed; it reuses the addresses resolved above.
+                    timer.Restart();
+                    IAsyncResult result = addresses != null ? client.BeginConnect(addresses, port, null, null) : client.BeginConnect(host, port, null, null);
                     bool connected = result.AsyncWaitHandle.WaitOne(5000, false);
                     if (!connected)
                     {
@@ -508,7 +511,8 @@ namespace AutoPatchLauncher
             }
 
             string json = DownloadText(GetPatchVersionUrlForDownload(), "version.json");
-            int version = ReadIntJson(json, "version");
+            // The patch list is taken out first, so a patch's own version is never read as the top-level one.
+            int version = ReadIntJson(Regex.Replace(json, "\"patches\"\\s*:\\s*\\[.*?\\]", "", RegexOptions.IgnoreCase | RegexOptions.Singleline), "version");
             List<PatchPackageInfo> patches = ReadPatchListJson(json);
             if (patches.Count > 0)
             {

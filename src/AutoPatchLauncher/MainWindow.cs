@@ -778,8 +778,9 @@ namespace AutoPatchLauncher
         {
             try
             {
-                // The update restarts only when OpenClientFolder returns true.
-                if (_patcher != null && _patcher.OpenClientFolder())
+                // The folder opens at any time; the update restarts only when OpenClientFolder
+                // returns true and no update or repair is running.
+                if (_patcher != null && _patcher.OpenClientFolder() && !_busy)
                 {
                     StartUpdate();
                 }

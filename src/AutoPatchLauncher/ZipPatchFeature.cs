@@ -210,9 +210,9 @@ namespace AutoPatchLauncher
         }
         static void CheckLinks(string root, string path)
         {
-            // The leaf may legitimately not exist yet.  No existing item on the path
-            // (the leaf and every directory above it) may be a reparse point.
-            for (string item = path; item != null; item = Path.GetDirectoryName(item == Path.GetPathRoot(item) ? item : item.TrimEnd('\\', '/')))
+            // The leaf may legitimately not exist yet.  No existing item on the path inside root
+            // (the leaf and every directory above it below root) may be a reparse point.
+            for (string item = path; item != null && item.StartsWith(root, StringComparison.OrdinalIgnoreCase); item = Path.GetDirectoryName(item == Path.GetPathRoot(item) ? item : item.TrimEnd('\\', '/')))
                 if ((Directory.Exists(item) || File.Exists(item)) && ((File.GetAttributes(item) & FileAttributes.ReparsePoint) != 0)) throw new IOException("Patch destination contains a symbolic link/junction: " + item);
         }
         static uint[] MakeCrcTable()
