@@ -21,6 +21,9 @@ namespace Tests
             public readonly TempDir Dir = new TempDir();
             public string Folder => Dir.Path;
 
+            /// <summary>The working folder the program is started in; its own folder when null.</summary>
+            public string WorkingFolder;
+
             public Game(string startFail = null, string gameSetup = null, string config = null)
             {
                 foreach (var file in Directory.GetFiles(Path.GetDirectoryName(Programs.Built("AutoPatcher.exe"))))
@@ -43,7 +46,7 @@ namespace Tests
             /// <summary>Opens the form, clicks the given points (designer coordinates, scaled to the window) and waits for it to close.</summary>
             public void Run(params int[][] clicks)
             {
-                var form = Programs.Start(Path.Combine(Folder, "AutoPatcher.exe"), Folder, "");
+                var form = Programs.Start(Path.Combine(Folder, "AutoPatcher.exe"), WorkingFolder ?? Folder, "");
                 var window = Programs.WaitForWindow("Caldenix Settings", 20000, form);
                 Assert.NotNull(window);
                 Thread.Sleep(500);
@@ -106,6 +109,16 @@ namespace Tests
                 Assert.Equal("[startDX9]\nenable=1\n", game.Read("ini/startFail.ini"));
                 Assert.Equal("[ScreenMode]\nScrWidth=800\nScrHeight=600\nGameModeRecord=4\n", game.Read("ini/GameSetup.ini"));
                 Assert.Equal("[Start]\nFps=1\nFullScreen=1\nFixWhiteScreen=1\n", game.Read("Config.cfg"));
+            }
+
+            // Started from another folder, the choices still go to the files beside the program.
+            using (var game = new Game("[startDX9]\nenable=0\n", "[ScreenMode]\nScrWidth=1024\nScrHeight=768\n", "[Start]\nFps=1\n"))
+            {
+                game.WorkingFolder = Directory.CreateDirectory(Path.Combine(game.Folder, "elsewhere")).FullName;
+                game.Run(BoxDx9, BoxLock, Accept);
+                Assert.Equal("[startDX9]\nenable=1\n", game.Read("ini/startFail.ini"));
+                Assert.Equal("[Start]\nFps=0\nFullScreen=1\nFixWhiteScreen=1\n", game.Read("Config.cfg"));
+                Assert.Empty(Directory.GetFileSystemEntries(game.WorkingFolder));
             }
         }
 

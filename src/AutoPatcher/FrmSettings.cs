@@ -75,8 +75,9 @@ namespace AutoPatcher
             if (this.btnLockFPS.Checked)
                 fpsv = 0;
             // This rewrites the whole file, so any key besides these three is dropped. FullScreen
-            // and FixWhiteScreen are always written as 1.
-            File.WriteAllLines("Config.cfg", new string[] { "[Start]", string.Format("Fps={0}", fpsv), "FullScreen=1", "FixWhiteScreen=1" });
+            // and FixWhiteScreen are always written as 1. Like the load, it uses the program's own
+            // folder, whatever the working folder.
+            File.WriteAllLines(AppDomain.CurrentDomain.BaseDirectory + "//Config.cfg", new string[] { "[Start]", string.Format("Fps={0}", fpsv), "FullScreen=1", "FixWhiteScreen=1" });
 
             // With neither renderer box checked, startFail.ini is left unchanged. Otherwise the
             // file is replaced and holds only the startDX9 section.
@@ -85,14 +86,14 @@ namespace AutoPatcher
                 List<string> lines = new List<string>();
                 lines.Add("[startDX9]");
                 lines.Add("enable=0");
-                File.WriteAllLines("ini//startFail.ini", lines.ToArray());
+                File.WriteAllLines(AppDomain.CurrentDomain.BaseDirectory + "//ini//startFail.ini", lines.ToArray());
             }
             else if (btnEnvDX9.Checked)
             {
                 List<string> lines = new List<string>();
                 lines.Add("[startDX9]");
                 lines.Add("enable=1");
-                File.WriteAllLines("ini//startFail.ini", lines.ToArray());
+                File.WriteAllLines(AppDomain.CurrentDomain.BaseDirectory + "//ini//startFail.ini", lines.ToArray());
             }
             // With no resolution box checked, GameSetup.ini is not touched. Full screen stores the
             // primary screen's current size, for example 1920 and 1080.
