@@ -131,9 +131,13 @@ namespace Tests
                 Assert.Equal("model data", install.Read("Data/a.bmd"));
                 Assert.Equal("hello", install.Read("readme.txt"));
 
+                // 1600 x 1200 shares its width with 1600 x 900 and is read back as itself.
+                File.WriteAllText(Path.Combine(install.Folder, "config.ini"), "[Window]\nWindowed=1\nWidth=1600\nHeight=1200\n");
                 var again = install.Start();
                 again.Send(Ready);
-                Assert.Contains("{\"action\":\"status\",\"text\":\"Up to date \\u2713\",\"ok\":true}", again.WaitFor("Up to date"));
+                var current = again.WaitFor("Up to date");
+                Assert.Contains("{\"action\":\"status\",\"text\":\"Up to date \\u2713\",\"ok\":true}", current);
+                Assert.StartsWith("{\"action\":\"init\",\"windowMode\":true,\"resolutionIndex\":4,", current[0]);
                 again.Stop();
                 Assert.Equal(2, install.Http.Requests.Count(r => r == "/client/readme.txt") + install.Http.Requests.Count(r => r == "/client/Data/a.bmd"));
             }

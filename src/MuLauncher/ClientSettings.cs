@@ -40,12 +40,16 @@ public static class ClientSettings
 
     public static bool GetWindowMode(string rootDir) => ReadKey(rootDir, "Window", "Windowed", "1") == "1";
 
-    // Map stored Width -> resolution index. The first exact Width match
-    // wins, so config.ini alone is the single source of truth.
+    // Map stored Width x Height -> resolution index. An exact Width and
+    // Height match wins, else the first exact Width match, so config.ini
+    // alone is the single source of truth.
     public static int GetResolutionIndex(string rootDir)
     {
         // A missing or non-numeric Width is treated as 1024, which maps to index 2.
         int width = int.TryParse(ReadKey(rootDir, "Window", "Width", "1024"), out var w) ? w : 1024;
+        int height = int.TryParse(ReadKey(rootDir, "Window", "Height", "768"), out var h) ? h : 768;
+        foreach (var r in Resolutions)
+            if (r.Width == width && r.Height == height) return r.Index;
         foreach (var r in Resolutions)
             if (r.Width == width) return r.Index;
         return 2; // unknown width -> default 1024x768

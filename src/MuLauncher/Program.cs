@@ -141,10 +141,10 @@ public class MainForm : Form
                 // 1) self-update the launcher first. If a new exe is staged it
                 //    swaps + restarts, and everything below is skipped.
                 if (await TrySelfUpdateAsync()) break;
-                // 2) then server status, news and the game-client update.
-                _ = CheckServerAsync(); _ = FetchNewsAsync();
-                // Server status and news run unawaited, so they usually start before the manifest
-                // loads and fall back to the default connect target and port.
+                // 2) then news, the game-client update and server status.
+                _ = FetchNewsAsync();
+                // News runs unawaited; the server status starts once the manifest has loaded (see
+                // CheckForUpdatesAsync), so it probes the manifest's connect target and port.
                 await CheckForUpdatesAsync();
                 break;
             case "setSettings": SaveSettings(msg); break;
@@ -216,6 +216,7 @@ public class MainForm : Form
         {
             PostStatus("Checking for updates…");
             _manifest = await _updater.FetchManifestAsync();
+            _ = CheckServerAsync();
 
             Post(new
             {
@@ -260,6 +261,8 @@ public class MainForm : Form
         catch (Exception ex)
         {
             PostStatus($"Update check failed — {ex.Message}");
+            // Without a manifest the server status falls back to the default connect target and port.
+            if (_manifest == null) _ = CheckServerAsync();
             // Buttons are shown even on failure, so the game can start with files that are partly
             // updated.
             Post(new { action = "ready" }); // show buttons so the player can still play
