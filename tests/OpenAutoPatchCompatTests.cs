@@ -58,12 +58,23 @@ namespace Tests
         }
 
         [Fact]
-        public async Task QueryAsyncFailsWhenNothingListens()
+        public async Task QueryAsyncFailsWhenNothingListensOrNothingAnswers()
         {
             int port;
             using (var probe = new LocalTcpServer(_ => string.Empty)) port = probe.Port;
             var client = new PatchControlClient("127.0.0.1", port, TimeSpan.FromSeconds(3));
             await Assert.ThrowsAnyAsync<Exception>(() => client.QueryAsync(1, CancellationToken.None));
+
+            // A server that takes the request and says nothing: the timeout ends the read.
+            using (var answer = new ManualResetEventSlim())
+            using (var silent = new LocalTcpServer(_ => { answer.Wait(20000); return "READY"; }))
+            {
+                var query = new PatchControlClient("127.0.0.1", silent.Port, TimeSpan.FromSeconds(1)).QueryAsync(1, CancellationToken.None);
+                var first = await Task.WhenAny(query, Task.Delay(10000));
+                answer.Set();
+                Assert.Same(query, first);
+                await Assert.ThrowsAnyAsync<Exception>(() => query);
+            }
         }
 
         [Fact]

@@ -29,6 +29,8 @@ namespace OpenAutoPatchCompat.Core
             {
                 linkedSource.CancelAfter(Timeout);
                 await ConnectWithCancellationAsync(client, Host, Port, linkedSource.Token).ConfigureAwait(false);
+                // The stream's reads may ignore the token, so cancellation or the timeout closes the socket.
+                using (linkedSource.Token.Register(client.Close))
                 using (var stream = client.GetStream())
                 {
                     var payload = Encoding.ASCII.GetBytes(version.ToString(CultureInfo.InvariantCulture));
@@ -55,6 +57,8 @@ namespace OpenAutoPatchCompat.Core
             {
                 linkedSource.CancelAfter(Timeout);
                 await ConnectWithCancellationAsync(client, Host, Port, linkedSource.Token).ConfigureAwait(false);
+                // The stream's reads may ignore the token, so cancellation or the timeout closes the socket.
+                using (linkedSource.Token.Register(client.Close))
                 using (var stream = client.GetStream())
                 {
                     var payload = Encoding.ASCII.GetBytes(request ?? string.Empty);

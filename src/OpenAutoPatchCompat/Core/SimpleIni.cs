@@ -100,7 +100,9 @@ namespace OpenAutoPatchCompat.Core
 
             using (var writer = new StreamWriter(tempPath, false, new UTF8Encoding(false)))
             {
-                foreach (var section in _sections)
+                // The global section has no header, so it is written first; after a named section
+                // its keys would be read back as part of that section.
+                foreach (var section in _sections.OrderByDescending(entry => string.IsNullOrWhiteSpace(entry.Key)))
                 {
                     if (!string.IsNullOrWhiteSpace(section.Key))
                     {
