@@ -96,6 +96,9 @@ namespace PrivaZo
                 // has no inner exception.
                 var ex = args.Exception.Flatten().InnerException ?? args.Exception;
                 string msg = "An unobserved task error occurred (Handled):\n\n" + ex.Message;
+                // Raised on the finalizer thread, so the box is shown from the UI thread.
+                Current?.Dispatcher.BeginInvoke(new Action(() => MessageBox.Show(msg, "JalviLio — Stability Guard",
+                    MessageBoxButton.OK, MessageBoxImage.Warning)));
             };
         }
 

@@ -27,6 +27,7 @@ namespace PrivaZo
         private bool _showListenerStarted;
         private System.Windows.Forms.NotifyIcon? _trayIcon;
         private bool _reallyClose;
+        private int _tutorialRedraw;
 
         public MainWindow()
         {
@@ -239,8 +240,10 @@ namespace PrivaZo
         };
         private async Task UpdateTutorialOverlayAsync(int step)
         {
-            // Every redraw starts from an empty canvas, so overlapping calls replace rather than
-            // stack.
+            // Every redraw starts from an empty canvas, and one that a newer redraw or the end of
+            // the tutorial overtakes during its delays draws nothing, so overlapping calls replace
+            // rather than stack.
+            var redraw = ++_tutorialRedraw;
             TutorialOverlayCanvas.Children.Clear();
             var target = GetTutorialTarget(step);
             // Steps without a section, including 0 and anything above 6, dim the whole window.
@@ -256,6 +259,8 @@ namespace PrivaZo
             await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Render);
             await Task.Delay(100);
             await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Render);
+            if (redraw != _tutorialRedraw || !Vm.IsTutorialActive)
+                return;
             try
             {
                 // Throws if the target is not a visual descendant of this window; the catch then
