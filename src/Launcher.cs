@@ -94,12 +94,12 @@ internal class Launcher : Form
                 using(FileStream target=File.Create(script)) source.CopyTo(target);
             }
             string powershell=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),@"System32\WindowsPowerShell\v1.0\powershell.exe");
-            updater=new Process(); updater.StartInfo=new ProcessStartInfo(powershell,"-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \""+script+"\" -NoLaunch -LauncherPid "+Process.GetCurrentProcess().Id){WorkingDirectory=root,UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardOutputEncoding=Encoding.UTF8,StandardErrorEncoding=Encoding.UTF8};
+            if(updater!=null)updater.Dispose(); updater=new Process(); updater.StartInfo=new ProcessStartInfo(powershell,"-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \""+script+"\" -NoLaunch -LauncherPid "+Process.GetCurrentProcess().Id){WorkingDirectory=root,UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardOutputEncoding=Encoding.UTF8,StandardErrorEncoding=Encoding.UTF8};
             updater.OutputDataReceived+=(s,e)=>OnLine(e.Data); updater.ErrorDataReceived+=(s,e)=>OnLine(e.Data);
             // Exited fires off the UI thread, so the exit code is read there and the UI is updated
-            // through BeginInvoke. On failure, a "Nao foi possivel" message from the script is
-            // kept rather than replaced.
-            updater.EnableRaisingEvents=true; updater.Exited+=(s,e)=>{int code=updater.ExitCode; BeginInvoke(new Action(()=>{busy=false;retry.Enabled=true;progress.Style=ProgressBarStyle.Continuous;progress.Value=code==0?100:0;play.Enabled=code==0;if(code==0){status.Text="Pronto para jogar";detail.Text=downloads==0?"Seu cliente ja esta atualizado.":"Correcoes instaladas. Clique em JOGAR.";}else{status.Text="Nao foi possivel concluir a atualizacao";if(detail.Text.IndexOf("Nao foi possivel")<0){detail.Text="Verifique a conexao, feche o jogo e clique em ATUALIZAR.";}}}));};
+            // through BeginInvoke, once WaitForExit has let the last output lines through OnLine.
+            // On failure, a "Nao foi possivel" message from the script is kept rather than replaced.
+            updater.EnableRaisingEvents=true; updater.Exited+=(s,e)=>{updater.WaitForExit();int code=updater.ExitCode; BeginInvoke(new Action(()=>{busy=false;retry.Enabled=true;progress.Style=ProgressBarStyle.Continuous;progress.Value=code==0?100:0;play.Enabled=code==0;if(code==0){status.Text="Pronto para jogar";detail.Text=downloads==0?"Seu cliente ja esta atualizado.":"Correcoes instaladas. Clique em JOGAR.";}else{status.Text="Nao foi possivel concluir a atualizacao";if(detail.Text.IndexOf("Nao foi possivel")<0){detail.Text="Verifique a conexao, feche o jogo e clique em ATUALIZAR.";}}}));};
             // The async line reads can begin only after Start, and output is redirected only
             // because UseShellExecute is false.
             updater.Start(); updater.BeginOutputReadLine(); updater.BeginErrorReadLine();
