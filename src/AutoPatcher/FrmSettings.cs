@@ -15,7 +15,6 @@ namespace AutoPatcher
     /// </summary>
     public class FrmSettings : Form
     {
-        List<string> settings = new List<string>();
         public FrmSettings()
         {
             InitializeComponent();
@@ -31,21 +30,21 @@ namespace AutoPatcher
                 this.btnEnvDX8.Checked = true;
 
             ini = new IniFile(AppDomain.CurrentDomain.BaseDirectory + "//ini//GameSetup.ini");
-            int val1 = ini.ReadInt32("ScreenMode", "ScrWidth", 1024);
-            int val2 = ini.ReadInt32("ScreenMode", "ScrHeight", 768);
+            int width = ini.ReadInt32("ScreenMode", "ScrWidth", 1024);
+            int height = ini.ReadInt32("ScreenMode", "ScrHeight", 768);
             int fullW = Screen.PrimaryScreen.Bounds.Width;
             int fullH = Screen.PrimaryScreen.Bounds.Height;
             // Full screen is tested first, so on a 1024x768 primary screen the full-screen box
             // wins over the 1024x768 box. A size matching none of the three leaves every
             // resolution box unchecked.
-            if (val1 == fullW && val2 == fullH)
+            if (width == fullW && height == fullH)
                 this.btnFullScreen.Checked = true;
-            else if (val1 == 1024 && val2 == 768)
+            else if (width == 1024 && height == 768)
                 this.btn1024x768.Checked = true;
-            else if (val1 == 800 && val2 == 600)
+            else if (width == 800 && height == 600)
                 this.btn800x600.Checked = true;
 
-            ini = new IniFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory + "/Config.cfg"));
+            ini = new IniFile(AppDomain.CurrentDomain.BaseDirectory + "/Config.cfg");
             // A missing key reads as 1 and shows unlocked; only 0 means locked.
             int fps = ini.ReadInt32("Start", "Fps", 1);
             if (fps == 0)
@@ -102,23 +101,23 @@ namespace AutoPatcher
                 int fullW = Screen.PrimaryScreen.Bounds.Width;
                 int fullH = Screen.PrimaryScreen.Bounds.Height;
                 var ini = new IniFile(AppDomain.CurrentDomain.BaseDirectory + "//ini//GameSetup.ini");
-                ini.Write<int>("ScreenMode", "ScrWidth", fullW);
-                ini.Write<int>("ScreenMode", "ScrHeight", fullH);
-                ini.Write<int>("ScreenMode", "GameModeRecord", 4);
+                ini.Write("ScreenMode", "ScrWidth", fullW);
+                ini.Write("ScreenMode", "ScrHeight", fullH);
+                ini.Write("ScreenMode", "GameModeRecord", 4);
             }
             else if (this.btn1024x768.Checked)
             {
                 var ini = new IniFile(AppDomain.CurrentDomain.BaseDirectory + "//ini//GameSetup.ini");
-                ini.Write<int>("ScreenMode", "ScrWidth", 1024);
-                ini.Write<int>("ScreenMode", "ScrHeight", 768);
-                ini.Write<int>("ScreenMode", "GameModeRecord", 4);
+                ini.Write("ScreenMode", "ScrWidth", 1024);
+                ini.Write("ScreenMode", "ScrHeight", 768);
+                ini.Write("ScreenMode", "GameModeRecord", 4);
             }
             else if (this.btn800x600.Checked)
             {
                 var ini = new IniFile(AppDomain.CurrentDomain.BaseDirectory + "//ini//GameSetup.ini");
-                ini.Write<int>("ScreenMode", "ScrWidth", 800);
-                ini.Write<int>("ScreenMode", "ScrHeight", 600);
-                ini.Write<int>("ScreenMode", "GameModeRecord", 4);
+                ini.Write("ScreenMode", "ScrWidth", 800);
+                ini.Write("ScreenMode", "ScrHeight", 600);
+                ini.Write("ScreenMode", "GameModeRecord", 4);
             }
             this.Close();
         }
@@ -174,11 +173,6 @@ namespace AutoPatcher
                 this.btnEnvDX9.Checked = false;
         }
         #region Designer Code
-        private void btnEnvDX9_CheckedChanged_1(object sender, EventArgs e)
-        {
-            if (this.btnEnvDX9.Checked)
-                this.btnEnvDX8.Checked = false;
-        }
         private Button btnCancel;
         private Button btnAccept;
         private CheckBox btnFullScreen;
@@ -287,7 +281,7 @@ namespace AutoPatcher
             this.btnEnvDX9.Size = new System.Drawing.Size(15, 14);
             this.btnEnvDX9.TabIndex = 42;
             this.btnEnvDX9.UseVisualStyleBackColor = false;
-            this.btnEnvDX9.CheckedChanged += new System.EventHandler(this.btnEnvDX9_CheckedChanged_1);
+            this.btnEnvDX9.CheckedChanged += new System.EventHandler(this.btnEnvDX9_CheckedChanged);
             // 
             // btnUnlockFPS
             // 
