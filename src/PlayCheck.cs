@@ -183,7 +183,7 @@ internal static class PlayCheck
 
     // Sends the request text to host:port and returns the trimmed reply, or
     // null when the server cannot be reached within three seconds or says nothing.
-    private static string Query(string host, int port, string version)
+    private static string Query(string host, int port, string request)
     {
         try
         {
@@ -195,8 +195,8 @@ internal static class PlayCheck
                 client.ReceiveTimeout = 10000;
                 client.SendTimeout = 5000;
                 NetworkStream stream = client.GetStream();
-                byte[] request = Encoding.ASCII.GetBytes(version);
-                stream.Write(request, 0, request.Length);
+                byte[] data = Encoding.ASCII.GetBytes(request);
+                stream.Write(data, 0, data.Length);
                 byte[] buf = new byte[256];
                 int n = stream.Read(buf, 0, buf.Length);
                 return n > 0 ? Encoding.ASCII.GetString(buf, 0, n).Trim('\0', ' ', '\r', '\n') : null;
@@ -276,11 +276,11 @@ internal static class PlayCheck
     {
         try
         {
-            string qv = IsArabic(version) ? "REPAIR ar" : "REPAIR en";
+            string request = IsArabic(version) ? "REPAIR ar" : "REPAIR en";
             string reply = null;
             foreach (string[] sv in GetServers(dir))
             {
-                reply = Query(sv[0], int.Parse(sv[1]), qv);
+                reply = Query(sv[0], int.Parse(sv[1]), request);
                 if (reply != null && reply.StartsWith("REPAIR", StringComparison.OrdinalIgnoreCase)) break;
                 reply = null;
             }
@@ -305,9 +305,9 @@ internal static class PlayCheck
                 if (hex.Length == 0 || rel.Length == 0) continue;
                 string local = SafeLocal(dir, rel.Replace('/', '\\'));
                 if (local == null) continue;          // never leave the folder
-                string lower = Path.GetFileName(local);
-                if (lower.Equals("play.exe", StringComparison.OrdinalIgnoreCase) ||
-                    lower.Equals(RealLauncher, StringComparison.OrdinalIgnoreCase)) continue;
+                string fileName = Path.GetFileName(local);
+                if (fileName.Equals("play.exe", StringComparison.OrdinalIgnoreCase) ||
+                    fileName.Equals(RealLauncher, StringComparison.OrdinalIgnoreCase)) continue;
                 if (File.Exists(local) && HashEquals(local, hex)) continue;
                 work.Add(new[] { hex, local, baseUrl + rel.TrimStart('/') });
             }
