@@ -121,7 +121,7 @@ internal class Launcher : Form
             var form=new Launcher();
             // The form is shown invisibly and DoEvents lets it lay out and paint before capture.
             // Exit then ends the process without entering the message loop.
-            if(args.Length==2&&args[0]=="--preview"){form.Opacity=0;form.Show();Application.DoEvents();form.PerformLayout();using(Bitmap image=new Bitmap(form.Width,form.Height))
+            if(preview){form.Opacity=0;form.Show();Application.DoEvents();form.PerformLayout();using(Bitmap image=new Bitmap(form.Width,form.Height))
             {form.DrawToBitmap(image,new Rectangle(Point.Empty,image.Size));image.Save(args[1],ImageFormat.Png);}
             Environment.Exit(0);}
             // The result is judged only after a second tick, once Shown has had a chance to set

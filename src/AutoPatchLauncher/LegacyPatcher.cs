@@ -175,10 +175,7 @@ namespace AutoPatchLauncher
                 return "";
             }
 
-            using (WebClient client = NewWebClient())
-            {
-                return DownloadText(url, "news.txt").Trim();
-            }
+            return DownloadText(url, "news.txt").Trim();
         }
 
         public bool IsServerOnline()

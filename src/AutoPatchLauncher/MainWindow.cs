@@ -167,8 +167,7 @@ namespace AutoPatchLauncher
         private void SetStatus(string message, int percent)
         {
             _lastStatusMessage = message;
-            string localized = LocalizeStatus(message);
-            StatusText.Text = localized;
+            StatusText.Text = LocalizeStatus(message);
             if (PercentText != null)
             {
                 // Zero or a negative value shows no percentage text. Example: 45 shows "- 45%".
@@ -910,8 +909,7 @@ namespace AutoPatchLauncher
         {
             // Arabic lays out right to left; English and Spanish lay out left to right.
             FlowDirection direction = _language == "ar" ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
-            FontFamily uiFont = GetUiFont();
-            FontFamily = uiFont;
+            FontFamily = GetUiFont();
 
             EnglishButton.BorderBrush = new SolidColorBrush(Color.FromRgb(0x8E, 0x67, 0x2C));
             ArabicButton.BorderBrush = new SolidColorBrush(Color.FromRgb(0x8E, 0x67, 0x2C));

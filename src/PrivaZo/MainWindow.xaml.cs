@@ -215,16 +215,14 @@ namespace PrivaZo
         {
             try
             {
-                var doc = Helpers.BbCodeParser.Parse(bbcode, fontSize: 13);
-                NewsRichBox.Document = doc;
+                NewsRichBox.Document = Helpers.BbCodeParser.Parse(bbcode, fontSize: 13);
             }
             catch
             {
                 // If parsing fails, the raw text is shown as one plain paragraph so the news panel
                 // never stays empty.
-                var fallback = new System.Windows.Documents.FlowDocument(
+                NewsRichBox.Document = new System.Windows.Documents.FlowDocument(
                     new System.Windows.Documents.Paragraph(new System.Windows.Documents.Run(bbcode)));
-                NewsRichBox.Document = fallback;
             }
         }
 
